@@ -1,0 +1,11 @@
+using System;
+
+namespace EPiServer.LiveMonitor.Services
+{
+    public interface IActivityTracker
+    {
+        void RegisterHit(Models.MonitoringData data);
+        void CleanOldData();
+        event EventHandler<VisitorEventArgs> ContentHit;
+    }
+}

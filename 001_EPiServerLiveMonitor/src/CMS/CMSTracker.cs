@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using EPiServer.Core;
 using EPiServer.Framework;
+using EPiServer.LiveMonitor.Helpers;
 using EPiServer.LiveMonitor.Services;
 using EPiServer.LiveMonitor.Services.Models;
 using EPiServer.Logging;

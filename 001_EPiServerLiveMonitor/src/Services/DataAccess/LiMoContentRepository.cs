@@ -11,13 +11,13 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
     [ServiceConfiguration(typeof(ILiMoContentRepository))]
     public class LiMoContentRepository : ILiMoContentRepository
     {
-        private IContentRepository _contentRepository = ServiceLocator.Current.GetInstance<IContentRepository>();
+        private EPiServer.IContentRepository _contentRepository = ServiceLocator.Current.GetInstance<EPiServer.IContentRepository>();
 
         private readonly DataFactory _dataFactory = DataFactory.Instance;
         private readonly Dictionary<string, Node> _contentCache = new Dictionary<string, Node>();
 
         public LiMoContentRepository()
-            : this(ServiceLocator.Current.GetInstance<IContentRepository>())
+            : this(ServiceLocator.Current.GetInstance<EPiServer.IContentRepository>())
         {
             _dataFactory.DeletedContent += _contentDeleted;
             _dataFactory.MovedContent += _contentMoved;
@@ -33,7 +33,7 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
             ClearCache();
         }
 
-        LiMoContentRepository(IContentRepository contentRepository)
+        LiMoContentRepository(EPiServer.IContentRepository contentRepository)
         {
             _contentRepository = contentRepository;
         }

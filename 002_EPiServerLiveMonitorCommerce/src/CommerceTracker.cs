@@ -1,4 +1,6 @@
+using EPiServer.Core;
 using EPiServer.Framework;
+using EPiServer.LiveMonitor.Helpers;
 using EPiServer.LiveMonitor.Services;
 using EPiServer.LiveMonitor.Services.Models;
 using System.Collections.Generic;
@@ -12,7 +14,7 @@ namespace EPiServer.LiveMonitor.Commerce
     {
         private const string ProductIdParameterName = "productId";
         private const string LanguageIdParameterName = "languageId";
-        private const string UserIdCookieName = "userId";
+        private const string UserIdCookieName = "livemonitorUserId";
 
         private readonly CommerceTypeFilter _typeFilter;
 
@@ -22,11 +24,25 @@ namespace EPiServer.LiveMonitor.Commerce
             _typeFilter = typeFilter;
         }
 
-        public MonitoringData ProcessTrackingRequest(MonitoringData existingData, HttpContextBase context)
+        public string BuildTrackingUrl(string trackingUrl, ContentData contentData)
+        {
+            var content = contentData as IContent;
+            var localizable = contentData as ILocalizable;
+            if (content == null || localizable == null || !_typeFilter.IsAllowedType(contentData.GetType()))
+            {
+                return trackingUrl;
+            }
+
+            return trackingUrl
+                .AddQueryString(ProductIdParameterName, content.ContentLink.ToReferenceWithoutVersion().ToString())
+                .AddQueryString(LanguageIdParameterName, localizable.Language.Name);
+        }
+
+        public void ProcessTrackingRequest(ref MonitoringData existingData, HttpContextBase context)
         {
             if (!this.IsValidRequest(context))
             {
-                return existingData;
+                return;
             }
 
             // A null existingData still gets a fresh record once productId is present.
@@ -38,7 +54,7 @@ namespace EPiServer.LiveMonitor.Commerce
             data.LanguageId = context.Request.QueryString[LanguageIdParameterName];
             data.VisitorHostAddress = context.Request.UserHostAddress;
 
-            return data;
+            existingData = data;
         }
 
         public bool IsValidRequest(HttpContextBase context)

@@ -22,7 +22,7 @@ namespace EPiServer.LiveMonitor.Commerce
         {
             // Both are singletons, so one CommerceTracker and its filter serve all requests and
             // must hold no per-request state.
-            ce.For<TypeFilter>().Singleton().Use<CommerceTypeFilter>();
+            ce.For<ITypeFilter>().Singleton().Use<CommerceTypeFilter>();
             ce.For<ITracker>().Singleton().Use<CommerceTracker>();
         }
 

@@ -79,12 +79,20 @@ namespace EPiServer.LiveMonitor
 			var controller = this.ProcessRequestInit(httpContext);
 			this.ProcessController(controller);
 
-			return new AsyncResult
+			var result = new AsyncResult
 				   {
 					   AsyncWaitHandle = new AutoResetEvent(false),
 					   CompletedSynchronously = true,
 					   IsCompleted = true
 				   };
+
+			// The caller waits for the callback even when the work completed synchronously.
+			if (callback != null)
+			{
+				callback(result);
+			}
+
+			return result;
 		}
 
 		protected override void EndProcessRequest(IAsyncResult asyncResult)

@@ -54,8 +54,7 @@ namespace EPiServer.LiveMonitor.Services
         (byte) 68,
         (byte) 1,
         (byte) 0,
-        (byte) 59,
-        (byte) 0
+        (byte) 59
     };
 
     /// <summary>

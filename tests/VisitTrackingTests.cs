@@ -34,5 +34,16 @@ namespace EPiServer.LiveMonitor.Tests
 			Assert.Equal("web", (string)visitor["PropertyBag"]["channel"]);
 			Assert.Equal("http://localhost/search?q=team", (string)visitor["Visit"]["Referrer"]);
 		}
+
+		[Fact]
+		public void ARequestWithoutContentIdCountsNothingButAnswersTheImage()
+		{
+			var before = Site.Trace("GetCurrentStatistics", "en");
+
+			var response = new Site.Browser().Client.GetAsync("/util/LiveMonitor/Tracking/Index?languageId=en").Result;
+
+			Assert.Equal("image/gif", response.Content.Headers.ContentType.MediaType);
+			Assert.Equal((int)before["HitsPerHour"], (int)Site.Trace("GetCurrentStatistics", "en")["HitsPerHour"]);
+		}
 	}
 }

@@ -106,6 +106,7 @@ namespace EPiServer.Web
 			var registers = context.Assemblies.SelectMany(a => a.GetTypes())
 				.Where(t => t.IsDefined(typeof(ClientResourceRegisterAttribute), false) && typeof(IClientResourceRegister).IsAssignableFrom(t)).ToList();
 			RouteTable.Routes.Add(new ContentRoute(ServiceLocator.Current.GetInstance<SiteData>(), registers));
+			RouteTable.Routes.Add(new Route("dashboard", new Dashboard(context.Assemblies)));
 		}
 
 		public void Uninitialize(InitializationEngine context)

@@ -137,7 +137,7 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
 
             foreach (var transfer in newLanguageTransfers)
             {
-                TransferMatrices.TryAdd(transfer.Key, transfer.Value);
+                TransferMatrices.TryAdd(transfer.Key, transfer.Value.Clone());
             }
         }
     }

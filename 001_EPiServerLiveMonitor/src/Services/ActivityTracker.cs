@@ -62,7 +62,7 @@ namespace EPiServer.LiveMonitor.Services
 			}
 
 			_logger.Debug("New hit: Visitor {0} from {1} visit node {2} in {3} language",
-				data.NodeId,
+				data.VisitorId,
 				data.VisitorHostAddress,
 				data.NodeId,
 				data.LanguageId);

@@ -25,7 +25,7 @@ namespace EPiServer.LiveMonitor
 			catch (Exception ex)
 			{
 				hasErrorResult = true;
-				clearingResult = (LanguagePath + "/cleartargetfailed").Translate(ex.Message);
+				clearingResult = (LanguagePath + "/cleartargetfailed").Translate((object)ex.Message);
 			}
 
 			var result = (LanguagePath + "/cleanupcompleted").Translate() + clearingResult;

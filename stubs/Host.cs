@@ -106,6 +106,7 @@ namespace EPiServer.Web
 			var registers = context.Assemblies.SelectMany(a => a.GetTypes())
 				.Where(t => t.IsDefined(typeof(ClientResourceRegisterAttribute), false) && typeof(IClientResourceRegister).IsAssignableFrom(t)).ToList();
 			RouteTable.Routes.Add(new ContentRoute(ServiceLocator.Current.GetInstance<SiteData>(), registers));
+			ScheduledJob.Start(context.Assemblies);
 		}
 
 		public void Uninitialize(InitializationEngine context)

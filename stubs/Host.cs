@@ -107,6 +107,7 @@ namespace EPiServer.Web
 				.Where(t => t.IsDefined(typeof(ClientResourceRegisterAttribute), false) && typeof(IClientResourceRegister).IsAssignableFrom(t)).ToList();
 			RouteTable.Routes.Add(new ContentRoute(ServiceLocator.Current.GetInstance<SiteData>(), registers));
 			RouteTable.Routes.Add(new Route("dashboard", new Dashboard(context.Assemblies)));
+			ScheduledJob.Start(context.Assemblies);
 		}
 
 		public void Uninitialize(InitializationEngine context)

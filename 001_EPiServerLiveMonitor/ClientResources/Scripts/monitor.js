@@ -1,5 +1,5 @@
 // The monitor screen: the content tree from traceHub with the visitors pushed by visitorTrackerHub,
-// the statistics and the highways. Its settings come from the view (window.liveMonitor).
+// the statistics, the transfers and the highways. Its settings come from the view (window.liveMonitor).
 (function ($, settings) {
 	var trace = $.connection.traceHub.server;
 	var language = settings.language, animation = settings.animation;
@@ -82,10 +82,16 @@
 			$("#clients").text(statistics.ClientsPerHour);
 			$("#hits").text(statistics.HitsPerHour);
 		});
-		call("getSiteHighways").then(function (highways) {
-			$("#highways").empty().append($.map(highways, function (highway) {
-				return $("<li>").text((names[highway.SourceId] || highway.SourceId) + " \u2192 " +
-					(names[highway.TargetId] || highway.TargetId) + " (" + highway.Count + ")");
+		showTransfers("getSiteHighways", $("#highways"));
+		showTransfers("getSiteTransfers", $("#transfers"));
+	}
+
+	// A list of moves between nodes, by node name, with their counts.
+	function showTransfers(method, $list) {
+		call(method).then(function (transfers) {
+			$list.empty().append($.map(transfers, function (transfer) {
+				return $("<li>").text((names[transfer.SourceId] || transfer.SourceId) + " \u2192 " +
+					(names[transfer.TargetId] || transfer.TargetId) + " (" + transfer.Count + ")");
 			}));
 		});
 	}

@@ -25,7 +25,7 @@ namespace EPiServer.LiveMonitor.Tests
 			total.Subtract(first);
 
 			Assert.Equal(new[] { "8>7" }, total.GetAllTransfers("en").Matrix.Keys.Select(k => k.Item1 + ">" + k.Item2));
-			Assert.Equal(1, first.GetAllTransfers("en").Matrix.Count);
+			Assert.Single(first.GetAllTransfers("en").Matrix);
 		}
 	}
 }

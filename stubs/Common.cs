@@ -89,7 +89,6 @@ namespace EPiServer.Data
 	public class Identity
 	{
 		public long StoreId { get; set; }
-		public Guid ExternalId { get; set; }
 	}
 }
 
@@ -155,7 +154,7 @@ namespace EPiServer.Data.Dynamic
 				var data = (IDynamicData)value;
 				if (data.Id == null || data.Id.StoreId == 0)
 				{
-					data.Id = new Identity { StoreId = items.Select(i => (long)i["Id"]["StoreId"]).DefaultIfEmpty(0).Max() + 1, ExternalId = Guid.NewGuid() };
+					data.Id = new Identity { StoreId = items.Select(i => (long)i["Id"]["StoreId"]).DefaultIfEmpty(0).Max() + 1 };
 				}
 				items.RemoveAll(i => (long)i["Id"]["StoreId"] == data.Id.StoreId);
 				items.Add(JObject.FromObject(value, JsonSerializer.Create(_settings)));

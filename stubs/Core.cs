@@ -67,7 +67,6 @@ namespace EPiServer.Core
 
 	public class ContentReference
 	{
-		public static readonly ContentReference EmptyReference = new ContentReference(0);
 		public static readonly ContentReference WasteBasket = new ContentReference(2);
 
 		public ContentReference(int id) : this(id, 0) { }

@@ -70,8 +70,7 @@ namespace EPiServer.Web
 			SiteDefinition.Current = new SiteDefinition
 			{
 				SiteUrl = new Uri(ConfigurationManager.AppSettings["episerver:SiteUrl"]),
-				RootPage = new ContentReference(1),
-				StartPage = new ContentReference(site.StartPage)
+				RootPage = new ContentReference(1)
 			};
 			DynamicDataStoreFactory.Instance = new DynamicDataStoreFactory(HostingEnvironment.MapPath("~/App_Data/DynamicDataStore"));
 			var hostTexts = XDocument.Load(typeof(InitializationModule).Assembly.GetManifestResourceStream("EPiServer.lang.host.xml"));

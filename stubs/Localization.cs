@@ -12,16 +12,14 @@ namespace EPiServer.Framework.Localization
 {
 	public class ResourceItem
 	{
-		public ResourceItem(string key, string value, CultureInfo culture)
+		public ResourceItem(string key, string value)
 		{
 			Key = key;
 			Value = value;
-			SourceCulture = culture;
 		}
 
 		public string Key { get; private set; }
 		public string Value { get; private set; }
-		public CultureInfo SourceCulture { get; private set; }
 	}
 
 	public class ResourceKeyHandler
@@ -93,7 +91,7 @@ namespace EPiServer.Framework.Localization
 				{
 					foreach (var text in texts.Where(t => t.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
 					{
-						items[text.Key] = new ResourceItem(text.Key, text.Value, source);
+						items[text.Key] = new ResourceItem(text.Key, text.Value);
 					}
 				}
 			}

@@ -98,7 +98,6 @@ namespace EPiServer.Web
 
 		public Uri SiteUrl { get; set; }
 		public ContentReference RootPage { get; set; }
-		public ContentReference StartPage { get; set; }
 	}
 
 	public abstract class DisplayChannel

@@ -79,7 +79,7 @@ test() {
 	start
 	trap stop EXIT
 	dotnet build tests -nologo -v q -o "$OUT/tests"
-	LIVEMONITOR_URL="http://127.0.0.1:$PORT/" LIVEMONITOR_SITE="$SITE" mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe" "$OUT/tests/EPiServer.LiveMonitor.Tests.dll" -noshadow -parallel none | tee "$OUT/tests.log" || true
+	LIVEMONITOR_URL="http://127.0.0.1:$PORT/" LIVEMONITOR_SITE="$SITE" mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe" "$OUT/tests/EPiServer.LiveMonitor.Tests.dll" -noshadow -parallel none | tee "$OUT/tests.log" || true
 	# The closing line CI reads: passed and failed counts from the runner's summary.
 	sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$OUT/tests.log" | {
 		read -r total errors failed skipped || { echo "0 passed, 1 failed"; exit 1; }

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.Hosting;
@@ -21,11 +20,11 @@ namespace EPiServer.StandIn
 {
 	public class Dashboard : IRouteHandler, IHttpHandler
 	{
-		private readonly IList<Assembly> _assemblies;
+		private readonly IList<Type> _types;
 
-		public Dashboard(IList<Assembly> assemblies)
+		public Dashboard(IList<Type> types)
 		{
-			_assemblies = assemblies;
+			_types = types;
 		}
 
 		public bool IsReusable
@@ -47,15 +46,14 @@ namespace EPiServer.StandIn
 				.SelectMany(m => XDocument.Load(m.File).Root.Elements("dojo").Elements("paths").Elements("add")
 					.Select(a => new { Name = (string)a.Attribute("name"), Path = Paths.ProtectedRootPath + m.Module + "/" + (string)a.Attribute("path") }))
 				.ToDictionary(p => p.Name, p => p.Path);
-			var types = _assemblies.SelectMany(a => a.GetTypes()).ToList();
-			var components = types
+			var components = _types
 				.Where(t => !t.IsAbstract && t.IsDefined(typeof(ComponentAttribute), false) && typeof(ComponentDefinitionBase).IsAssignableFrom(t))
 				.Select(t => (ComponentDefinitionBase)Activator.CreateInstance(t))
 				.Where(c => c.AllowedRoles.Count == 0 || c.AllowedRoles.Any(context.User.IsInRole));
 			var html = new StringBuilder();
 			html.AppendFormat("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Dashboard</title><script>var dojoConfig = {{ async: true, paths: {0} }};</script>", JsonConvert.SerializeObject(paths));
 			html.AppendFormat("<script src=\"{0}\"></script></head><body><h1>Dashboard</h1><ul>", VirtualPathUtility.ToAbsolute("~/ClientResources/dojo/dojo.js"));
-			foreach (var method in types.Where(t => typeof(Controller).IsAssignableFrom(t)).SelectMany(t => t.GetMethods()))
+			foreach (var method in _types.Where(t => typeof(Controller).IsAssignableFrom(t)).SelectMany(t => t.GetMethods()))
 			{
 				foreach (MenuItemAttribute item in method.GetCustomAttributes(typeof(MenuItemAttribute), false))
 				{

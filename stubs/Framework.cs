@@ -55,23 +55,23 @@ namespace EPiServer.Framework.Initialization
 	{
 		public InitializationEngine(IEnumerable<Assembly> assemblies)
 		{
-			Assemblies = assemblies.ToList();
-			Modules = OrderByDependency(Assemblies.SelectMany(GetTypes)
+			Types = assemblies.SelectMany(GetTypes).ToList();
+			Modules = OrderByDependency(Types
 				.Where(t => t.IsDefined(typeof(InitializableModuleAttribute), false) && typeof(IInitializableModule).IsAssignableFrom(t)))
 				.Select(t => (IInitializableModule)Activator.CreateInstance(t)).ToList();
 		}
 
-		public IList<Assembly> Assemblies { get; private set; }
+		/// <summary>The types of the given assemblies, read once for every part of the host that looks for its own.</summary>
+		public IList<Type> Types { get; private set; }
 		public IList<IInitializableModule> Modules { get; private set; }
-		public IContainer Container { get; private set; }
 
 		public void Initialize()
 		{
-			Container = new Container();
-			ServiceLocator.SetLocator(new StructureMapServiceLocator(Container));
-			var context = new ServiceConfigurationContext(Container);
+			var container = new Container();
+			ServiceLocator.SetLocator(new StructureMapServiceLocator(container));
+			var context = new ServiceConfigurationContext(container);
 			var services = (StructureMapConfigurationProvider)context.Services;
-			foreach (var type in Assemblies.SelectMany(GetTypes).Where(t => !t.IsAbstract))
+			foreach (var type in Types.Where(t => !t.IsAbstract))
 			{
 				foreach (ServiceConfigurationAttribute attribute in type.GetCustomAttributes(typeof(ServiceConfigurationAttribute), false))
 				{

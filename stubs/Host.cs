@@ -102,11 +102,11 @@ namespace EPiServer.Web
 			var locations = modules.Select(m => "~/modules/" + m + "/Views/{1}/{0}.cshtml").ToArray();
 			ViewEngines.Engines.Clear();
 			ViewEngines.Engines.Add(new RazorViewEngine { ViewLocationFormats = locations, PartialViewLocationFormats = locations, MasterLocationFormats = locations });
-			var registers = context.Assemblies.SelectMany(a => a.GetTypes())
+			var registers = context.Types
 				.Where(t => t.IsDefined(typeof(ClientResourceRegisterAttribute), false) && typeof(IClientResourceRegister).IsAssignableFrom(t)).ToList();
 			RouteTable.Routes.Add(new ContentRoute(ServiceLocator.Current.GetInstance<SiteData>(), registers));
-			RouteTable.Routes.Add(new Route("dashboard", new Dashboard(context.Assemblies)));
-			ScheduledJob.Start(context.Assemblies);
+			RouteTable.Routes.Add(new Route("dashboard", new Dashboard(context.Types)));
+			ScheduledJob.Start(context.Types);
 		}
 
 		public void Uninitialize(InitializationEngine context)

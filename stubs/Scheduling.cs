@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Web;
@@ -50,9 +49,9 @@ namespace EPiServer.StandIn
 		}
 
 		/// <summary>Finds the jobs in the assemblies, times the enabled ones and serves the jobs page.</summary>
-		public static void Start(IEnumerable<Assembly> assemblies)
+		public static void Start(IEnumerable<Type> types)
 		{
-			All = assemblies.SelectMany(a => a.GetTypes())
+			All = types
 				.Where(t => !t.IsAbstract && typeof(JobBase).IsAssignableFrom(t) && t.IsDefined(typeof(ScheduledPlugInAttribute), false))
 				.Select(t => new ScheduledJob(t)).ToList();
 			foreach (var job in All.Where(j => j.Attribute.DefaultEnabled))

@@ -1,10 +1,40 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using EPiServer.Data.Dynamic;
+using EPiServer.LiveMonitor.Services.DataAccess;
+using EPiServer.LiveMonitor.Services.Models;
+using EPiServer.ServiceLocation;
 using Xunit;
 
 namespace EPiServer.LiveMonitor.Tests
 {
 	public class VisitTrackingTests
 	{
+		/// <summary>The statistics of hits and clients, with the six-minute timer ticked by the test.</summary>
+		private class TickedStatistics : StatisticProcessing
+		{
+			public TickedStatistics() : base(DynamicDataStoreFactory.Instance) { }
+
+			public void Tick(int times)
+			{
+				for (var i = 0; i < times; i++)
+				{
+					UpdateTimerElapsed(this, null);
+				}
+			}
+		}
+
+		/// <summary>An empty statistics store in a folder of its own, as the site's services see it.</summary>
+		private static DynamicDataStore NewStatisticStore()
+		{
+			ServiceLocator.SetLocator(new StructureMapServiceLocator(new StructureMap.Container()));
+			DynamicDataStoreFactory.Instance = new DynamicDataStoreFactory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
+			return DynamicDataStoreFactory.Instance.GetStore(typeof(StatisticData));
+		}
+
 		[Fact]
 		public void PagesVisitedInTurnAreCountedAsHitsTransfersAndAVisitor()
 		{
@@ -44,6 +74,37 @@ namespace EPiServer.LiveMonitor.Tests
 
 			Assert.Equal("image/gif", response.Content.Headers.ContentType.MediaType);
 			Assert.Equal((int)before["HitsPerHour"], (int)Site.Trace("GetCurrentStatistics", "en")["HitsPerHour"]);
+		}
+
+		[Fact]
+		public void ARangeLeavingTheHourIsDeletedFromTheStore()
+		{
+			var store = NewStatisticStore();
+			var statistics = new TickedStatistics();
+			statistics.ProcessVisit(new MonitoringData { VisitorId = "v", NodeId = "6", LanguageId = "en" });
+
+			statistics.Tick(1);
+			for (var i = 0; i < 50 && !store.LoadAll<StatisticData>().Any(); i++)
+			{
+				Thread.Sleep(100);
+			}
+			Assert.Single(store.LoadAll<StatisticData>());
+			statistics.Tick(10);
+
+			Assert.Empty(store.LoadAll<StatisticData>());
+		}
+
+		[Fact]
+		public void ARangeReloadedAfterARestartIsDeletedWhenItLeavesTheHour()
+		{
+			var store = NewStatisticStore();
+			store.Save(new StatisticData { HitCount = 2, Language = "en", BeginRangeTime = DateTime.Now.AddMinutes(-30), ClientIds = new List<string> { "v" } });
+			var statistics = new TickedStatistics();
+
+			Assert.Equal(2, statistics.GetStatistics("en").HitsPerHour);
+			statistics.Tick(10);
+
+			Assert.Empty(store.LoadAll<StatisticData>());
 		}
 	}
 }

@@ -63,7 +63,10 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
 
         public void ProcessVisit(MonitoringData hit)
         {
-            _currentDataMsgs.Add(hit);
+            lock (_lockObject)
+            {
+                _currentDataMsgs.Add(hit);
+            }
         }
 
         #endregion
@@ -108,8 +111,11 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
 
         protected virtual void UpdateTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            EnqueueAndSave(_rangeBegin);
-            _rangeBegin = DateTime.Now;
+            lock (_lockObject)
+            {
+                EnqueueAndSave(_rangeBegin);
+                _rangeBegin = DateTime.Now;
+            }
         }
 
         private void StatisticQueueItemAdded(object sender, QueueChangedArgs<IEnumerable<StatisticData>> e)
@@ -200,7 +206,7 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
 
             ////Group data by Language
             return rangeData.GroupBy(msg => msg.LanguageId,
-                                (langGroup, visMsgs) => GetRangeStatistic(visMsgs, langGroup, timeBegin));
+                                (langGroup, visMsgs) => GetRangeStatistic(visMsgs, langGroup, timeBegin)).ToList();
         }
 
         private StatisticData GetRangeStatistic(IEnumerable<MonitoringData> msgsData, string lang, DateTime timeBegin)
@@ -263,6 +269,8 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
                 //fill the gaps between results
                 var previousBeginTime = oldData.FirstOrDefault().BeginRangeTime;
                 var oldDataQueue = new FixedSizedQueue<IEnumerable<StatisticData>>(_rangeCount);
+                oldDataQueue.QueueItemRemoved += StatisticQueueItemRemoved;
+                oldDataQueue.QueueItemAdded += StatisticQueueItemAdded;
                 foreach (var groupData in oldData.GroupBy(data => data.BeginRangeTime))
                 {
                     Enqueue(oldDataQueue, groupData, previousBeginTime, rangeMin);

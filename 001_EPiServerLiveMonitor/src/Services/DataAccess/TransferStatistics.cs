@@ -202,15 +202,19 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
                     committedTransfers = allCommittedTransfers.Clone();
                 }
             }
-            // Read without _lockObject, so it reflects whichever bucket is current at that moment.
-            var currentTransfers = _currentItem.GetAllTransfers(languageId);
-            if (committedTransfers != null)
+            // Read under _lockObject, so a bucket the timer is queuing is not counted twice, and
+            // copied, so visits added later don't change the matrix while the caller reads it.
+            lock (_lockObject)
             {
-                committedTransfers.Add(currentTransfers);
-            }
-            else
-            {
-                committedTransfers = currentTransfers;
+                var currentTransfers = _currentItem.GetAllTransfers(languageId);
+                if (committedTransfers != null)
+                {
+                    committedTransfers.Add(currentTransfers);
+                }
+                else if (currentTransfers != null)
+                {
+                    committedTransfers = currentTransfers.Clone();
+                }
             }
             return committedTransfers;
         }

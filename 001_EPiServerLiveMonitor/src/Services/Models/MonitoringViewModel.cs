@@ -21,7 +21,10 @@ namespace EPiServer.LiveMonitor.Services.Models
             get
             {
                 var inactivityThresholdTime = DateTime.Now.AddMinutes(-_visitorActiveEntryTimeout);
-                return _allVisitors.Values.Where(v => v.LastActivity >= inactivityThresholdTime && v.Visit.CurrentContent.IsLoaded).ToList();
+                lock (_lockObject)
+                {
+                    return _allVisitors.Values.Where(v => v.LastActivity >= inactivityThresholdTime && v.Visit.CurrentContent.IsLoaded).ToList();
+                }
             }
         }
 
@@ -30,7 +33,10 @@ namespace EPiServer.LiveMonitor.Services.Models
             get
             {
                 var inactivityThresholdTime = DateTime.Now.AddMinutes(-_visitorActiveEntryTimeout);
-                return _allVisitors.Values.Where(v => v.LastActivity < inactivityThresholdTime && v.Visit.CurrentContent.IsLoaded).ToList();
+                lock (_lockObject)
+                {
+                    return _allVisitors.Values.Where(v => v.LastActivity < inactivityThresholdTime && v.Visit.CurrentContent.IsLoaded).ToList();
+                }
             }
         }
 
@@ -43,21 +49,27 @@ namespace EPiServer.LiveMonitor.Services.Models
       
         public MonitoringViewModel GetFilteredInstance(string language)
         {
-            return new MonitoringViewModel(_allVisitors.Values
-                .Where(v => v.Visit.CurrentContent.IsValidFor(language))
-                .ToDictionary(v => v.Id, v => v));
+            lock (_lockObject)
+            {
+                return new MonitoringViewModel(_allVisitors.Values
+                    .Where(v => v.Visit.CurrentContent.IsValidFor(language))
+                    .ToDictionary(v => v.Id, v => v));
+            }
         }
 
         public string GetRecentVisitedContentId(string visitorId, string language)
         {
             Visitor visitor;
-            if (_allVisitors.TryGetValue(visitorId, out visitor))
+            lock (_lockObject)
             {
-                if(!visitor.Visit.CurrentContent.IsValidFor(language))
+                if (_allVisitors.TryGetValue(visitorId, out visitor))
                 {
-                    return null;
+                    if(!visitor.Visit.CurrentContent.IsValidFor(language))
+                    {
+                        return null;
+                    }
+                  return visitor.Visit.CurrentContent.ContentId;
                 }
-              return visitor.Visit.CurrentContent.ContentId;
             }
             return null;
         }
@@ -78,10 +90,10 @@ namespace EPiServer.LiveMonitor.Services.Models
         public void AddOrUpdateVisitor(MonitoringData data)
         {
             Visitor visitor;
-            var node = GetOrCreateNode(data);
 
             lock (_lockObject)
             {
+                var node = GetOrCreateNode(data);
                 if (!_allVisitors.TryGetValue(data.VisitorId, out visitor))
                 {
                     visitor = new Visitor(_visitorNumber, node, data);
@@ -103,30 +115,33 @@ namespace EPiServer.LiveMonitor.Services.Models
             var nodeKey = new Tuple<string, string>(node.ContentId, node.LanguageId);
             var wasAlreadyLoaded = false;
 
-            if(!_allNodes.TryGetValue(nodeKey, out existingNode))
+            lock (_lockObject)
             {
-                node.IsLoaded = true;
-                _allNodes[nodeKey] = node;
-            }
-            else
-            {
-                wasAlreadyLoaded = existingNode.IsLoaded;
-                existingNode.Name = node.Name;
-                existingNode.IsLoaded = true;
-                existingNode.AncestorIdList = node.AncestorIdList;
-            }
-
-            // We're updating _allNodes given an empty language. We say it's an invariant
-            // loading. As such, we'll make all nodes with this id loaded and we'll update
-            // everything with the same name and ancestor id list.
-
-            if(String.IsNullOrEmpty(node.LanguageId) && !wasAlreadyLoaded)
-            {
-                foreach(var n in _allNodes.Where(n => n.Key.Item1 == node.ContentId))
+                if(!_allNodes.TryGetValue(nodeKey, out existingNode))
                 {
-                    n.Value.IsLoaded = true;
-                    n.Value.Name = node.Name;
-                    n.Value.AncestorIdList = node.AncestorIdList;
+                    node.IsLoaded = true;
+                    _allNodes[nodeKey] = node;
+                }
+                else
+                {
+                    wasAlreadyLoaded = existingNode.IsLoaded;
+                    existingNode.Name = node.Name;
+                    existingNode.IsLoaded = true;
+                    existingNode.AncestorIdList = node.AncestorIdList;
+                }
+
+                // We're updating _allNodes given an empty language. We say it's an invariant
+                // loading. As such, we'll make all nodes with this id loaded and we'll update
+                // everything with the same name and ancestor id list.
+
+                if(String.IsNullOrEmpty(node.LanguageId) && !wasAlreadyLoaded)
+                {
+                    foreach(var n in _allNodes.Where(n => n.Key.Item1 == node.ContentId))
+                    {
+                        n.Value.IsLoaded = true;
+                        n.Value.Name = node.Name;
+                        n.Value.AncestorIdList = node.AncestorIdList;
+                    }
                 }
             }
         }

@@ -148,9 +148,12 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
             // The cache key is the content link text followed by the language id with no
             // separator, so each language gets its own entry.
             var key = refId + languageId;
-            if (_contentCache.TryGetValue(key, out node))
+            lock (this)
             {
-                return node;
+                if (_contentCache.TryGetValue(key, out node))
+                {
+                    return node;
+                }
             }
             // Ancestors are read once when the node is built; a cached node keeps that list until
             // the next move or delete clears the whole cache.
@@ -158,7 +161,7 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
             {
                 AncestorIdList = _contentRepository.GetAncestors(content.ContentLink).Select(c => c.ContentLink.ToString()).ToList()
             };
-            // Only the write and the clear take the lock; the TryGetValue above reads without it.
+            // The read above, the write and the clear all take the lock.
             lock (this)
             {
                 _contentCache[key] = node;

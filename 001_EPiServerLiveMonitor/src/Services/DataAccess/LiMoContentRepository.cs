@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace EPiServer.LiveMonitor.Services.DataAccess
 {
-    [ServiceConfiguration(typeof(ILiMoContentRepository))]
+    [ServiceConfiguration(typeof(ILiMoContentRepository), Lifecycle = ServiceInstanceScope.Singleton)]
     public class LiMoContentRepository : ILiMoContentRepository
     {
         private EPiServer.IContentRepository _contentRepository = ServiceLocator.Current.GetInstance<EPiServer.IContentRepository>();
@@ -192,9 +192,12 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
             string contentId = content.ContentLink.ToString();
             string cacheKey = contentId + languageId;
 
-            if (_contentCache.TryGetValue(cacheKey, out cachedNode))
+            lock (this)
             {
-                return cachedNode;
+                if (_contentCache.TryGetValue(cacheKey, out cachedNode))
+                {
+                    return cachedNode;
+                }
             }
 
             var node = new Node(contentId, content.Name, languageId);
@@ -222,6 +225,10 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
             var ancestors = GetContentAncestors(contentLink, languageSelector);
             var root = _contentRepository.Get<IContent>(GetContentLink(rootContentId));
             var index = ancestors.ToList().IndexOf(root);
+            if (index < 0)
+            {
+                return Enumerable.Empty<IContent>();
+            }
             var count = ancestors.Count() - index;
             return ancestors.Skip(index).Take(count);
         }

@@ -101,6 +101,10 @@ namespace EPiServer.LiveMonitor
 			{
 				base.EndProcessRequest(asyncResult);
 			}
+			else
+			{
+				asyncResult.AsyncWaitHandle.Dispose();
+			}
 		}
 
 		private IController ProcessRequestInit(HttpContextBase httpContext)

@@ -60,6 +60,11 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
                     {
                         if (ActiveQueue.Count == 0)
                         {
+                            // Let the next save start a new worker, even before this thread has ended.
+                            lock (_lockObject)
+                            {
+                                _thread = null;
+                            }
                             return;
                         }
 

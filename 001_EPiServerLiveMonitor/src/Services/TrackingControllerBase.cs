@@ -10,51 +10,51 @@ namespace EPiServer.LiveMonitor.Services
   [Authorize(Roles = "Everyone")]
   public class TrackingControllerBase : Controller
   {
-    private static readonly byte[] _transparentGiF = new byte[]
+    private static readonly byte[] _transparentGif = new byte[]
     {
-        (byte) 71,
-        (byte) 73,
-        (byte) 70,
-        (byte) 56,
-        (byte) 57,
-        (byte) 97,
-        (byte) 1,
-        (byte) 0,
-        (byte) 1,
-        (byte) 0,
-        (byte) 240,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 33,
-        (byte) 249,
-        (byte) 4,
-        (byte) 1,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 44,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 0,
-        (byte) 1,
-        (byte) 0,
-        (byte) 1,
-        (byte) 0,
-        (byte) 0,
-        (byte) 2,
-        (byte) 2,
-        (byte) 68,
-        (byte) 1,
-        (byte) 0,
-        (byte) 59
+        71,
+        73,
+        70,
+        56,
+        57,
+        97,
+        1,
+        0,
+        1,
+        0,
+        240,
+        0,
+        0,
+        0,
+        0,
+        0,
+        0,
+        0,
+        0,
+        33,
+        249,
+        4,
+        1,
+        0,
+        0,
+        0,
+        0,
+        44,
+        0,
+        0,
+        0,
+        0,
+        1,
+        0,
+        1,
+        0,
+        0,
+        2,
+        2,
+        68,
+        1,
+        0,
+        59
     };
 
     /// <summary>
@@ -72,7 +72,7 @@ namespace EPiServer.LiveMonitor.Services
       cache.SetExpires(DateTime.UtcNow.AddMonths(-1));
       cache.AppendCacheExtension("private");
       cache.AppendCacheExtension("no-cache=Set-Cookie");
-      return new FileStreamResult(new MemoryStream(_transparentGiF), "image/gif");
+      return new FileStreamResult(new MemoryStream(_transparentGif), "image/gif");
     }
   }
 }

@@ -21,11 +21,11 @@ namespace EPiServer.LiveMonitor.Controllers
         [OutputCache(Duration = 0, NoStore = true, VaryByParam = "*")]
         public ActionResult Index()
         {
-            IEnumerable<Services.ITracker> trackers = ServiceLocatorExtensions.GetAllInstances<Services.ITracker>(ServiceLocator.Current);
+            IEnumerable<ITracker> trackers = ServiceLocator.Current.GetAllInstances<ITracker>();
             if (trackers != null)
             {
                 MonitoringData data = new MonitoringData();
-                foreach (Services.ITracker tracker in trackers)
+                foreach (ITracker tracker in trackers)
                 {
                     // Passed by ref, so any tracker may replace or null the object, and later
                     // trackers see that change.

@@ -2,6 +2,7 @@ using EPiServer.Framework;
 using EPiServer.Framework.Initialization;
 using EPiServer.LiveMonitor.Configuration;
 using EPiServer.LiveMonitor.Controllers;
+using EPiServer.LiveMonitor.Helpers;
 using System;
 using System.Threading;
 using System.Web;
@@ -37,7 +38,7 @@ namespace EPiServer.LiveMonitor
 
 		private static void RemapToController()
 		{
-			var url = "/util/LiveMonitor/".Substring(1) + "{controller}/{action}";
+			var url = ModuleHelper.PublicVirtualPath.Substring(1) + "{controller}/{action}";
 			var route = new IncomingOnlyRoute(url, new LiveMonitorMvcRouteHandler(new DefaultControllerFactory()));
 			RouteTable.Routes.Add(route);
 		}

@@ -54,7 +54,7 @@ namespace EPiServer.LiveMonitor.Services
 			var activeDisplayChannel = GetActiveDisplayChannel(context);
 			if (activeDisplayChannel != null)
 			{
-				monitoringData.PropertyBag["channel"] = activeDisplayChannel.ChannelName;
+				monitoringData.PropertyBag[Definitions.Channel] = activeDisplayChannel.ChannelName;
 			}
 
 			// Process geolocation information.
@@ -65,7 +65,7 @@ namespace EPiServer.LiveMonitor.Services
 			{
 				geolocationResult = _geolocationProvider.Lookup(ipAddress);
 			}
-			monitoringData.PropertyBag["location"] = geolocationResult != null ? string.Format("{0} - {1}", geolocationResult.Region ?? unknownText, _localizationService.GetString("/shell/cms/visitorgroups/criteria/geographiclocation/countries/" + geolocationResult.CountryCode)) : unknownText;
+			monitoringData.PropertyBag[Definitions.Location] = geolocationResult != null ? string.Format("{0} - {1}", geolocationResult.Region ?? unknownText, _localizationService.GetString("/shell/cms/visitorgroups/criteria/geographiclocation/countries/" + geolocationResult.CountryCode)) : unknownText;
 
 			// Process referrer website
 			monitoringData.VisitorHostAddress = context.Request.UserHostAddress;

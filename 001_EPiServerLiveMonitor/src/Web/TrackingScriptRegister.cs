@@ -63,7 +63,7 @@ namespace EPiServer.LiveMonitor.Web
 				return;
 			}
 
-            var trackingUrl = UriSupport.ResolveUrlBySettings(ModuleHelper.ToPublicClientResource("/util/LiveMonitor/") + "Tracking/Index");
+            var trackingUrl = UriSupport.ResolveUrlBySettings(ModuleHelper.ToPublicClientResource(ModuleHelper.PublicVirtualPath) + "Tracking/Index");
 
             var src = trackingUrl;
 			var trackers = ServiceLocator.Current.GetAllInstances<ITracker>();

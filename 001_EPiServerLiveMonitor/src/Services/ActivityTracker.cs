@@ -24,10 +24,10 @@ namespace EPiServer.LiveMonitor.Services
 
 		public ActivityTracker(IEnumerable<IVisitProcessing> visitProcessors)
 		{
-			Validator.ThrowIfNull("tranferProcessors", visitProcessors);
+			Validator.ThrowIfNull("visitProcessors", visitProcessors);
 			if (visitProcessors.Count() < 1)
 			{
-				throw new Exception("tranferProcessors has no item.");
+				throw new Exception("visitProcessors has no item.");
 			}
 
 			_visitProcessors = visitProcessors;
@@ -56,9 +56,9 @@ namespace EPiServer.LiveMonitor.Services
 
 		public virtual void RegisterHit(MonitoringData data)
 		{
-			foreach (var visitorLogger in _visitProcessors)
+			foreach (var visitProcessor in _visitProcessors)
 			{
-				visitorLogger.ProcessVisit(data);
+				visitProcessor.ProcessVisit(data);
 			}
 
 			_logger.Debug("New hit: Visitor {0} from {1} visit node {2} in {3} language",
@@ -75,9 +75,9 @@ namespace EPiServer.LiveMonitor.Services
 
 		public virtual void CleanOldData()
 		{
-			foreach (var visitorLogger in _visitProcessors)
+			foreach (var visitProcessor in _visitProcessors)
 			{
-				visitorLogger.CleanOldData();
+				visitProcessor.CleanOldData();
 			}
 		}
 	}

@@ -19,16 +19,16 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
         public LiMoContentRepository()
             : this(ServiceLocator.Current.GetInstance<EPiServer.IContentRepository>())
         {
-            _dataFactory.DeletedContent += _contentDeleted;
-            _dataFactory.MovedContent += _contentMoved;
+            _dataFactory.DeletedContent += ContentDeleted;
+            _dataFactory.MovedContent += ContentMoved;
         }
 
-        void _contentMoved(object sender, ContentEventArgs e)
+        void ContentMoved(object sender, ContentEventArgs e)
         {
             ClearCache();
         }
 
-        void _contentDeleted(object sender, DeleteContentEventArgs e)
+        void ContentDeleted(object sender, DeleteContentEventArgs e)
         {
             ClearCache();
         }

@@ -184,8 +184,8 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
             // eviction the queue does.
             var thresholdTime = DateTime.Now.AddHours(-this.AccumulatingTransferTimeWindow);
             var allData = _store.LoadAll<TransferMatrix>();
-            var erroneousData = allData.Where(item => item.ProcessedTime < thresholdTime);
-            DeleteFromDDS(erroneousData);
+            var expiredData = allData.Where(item => item.ProcessedTime < thresholdTime);
+            DeleteFromDDS(expiredData);
         }
 
         private TransferMatrix GetAllTransfer(string languageId)

@@ -21,7 +21,7 @@ namespace EPiServer.LiveMonitor
 
 		public string GetEmbeddedMarkup(System.Collections.Generic.IDictionary<string, string> parameters)
 		{
-			var markup = $"<iframe class=\"livemonitor-embedded-container\" src=\"{{0}}\" style=\"border:none;height:100%;width:100%;\"></iframe>";
+			var markup = "<iframe class=\"livemonitor-embedded-container\" src=\"{0}\" style=\"border:none;height:100%;width:100%;\"></iframe>";
 
 			var embedded = GetEmbeddedLink();
 			if (!string.IsNullOrEmpty(embedded) && parameters.Count > 0)

@@ -44,7 +44,7 @@ namespace EPiServer.LiveMonitor.Controllers
             var retVal = new Dictionary<string, object>();
             foreach (var resourceItem in resourceItems)
             {
-                var currentDict = retVal as IDictionary<string, object>;
+                IDictionary<string, object> currentDict = retVal;
                 // Assumes each key starts with the root prefix. A remainder of "/Gadget/Title"
                 // gives ["Gadget", "Title"], which is stored as retVal["gadget"]["title"].
                 var keyParts = resourceItem.Key.Remove(0, prefixLength).Split(separator, StringSplitOptions.RemoveEmptyEntries);

@@ -211,9 +211,7 @@ namespace EPiServer.LiveMonitor.Services.DataAccess
 
         private StatisticData GetRangeStatistic(IEnumerable<MonitoringData> msgsData, string lang, DateTime timeBegin)
         {
-            int hitCount = 0;
-            var msgCount = msgsData.Count();
-            hitCount = msgCount;
+            int hitCount = msgsData.Count();
 
             if (hitCount < 1)
                 return null;

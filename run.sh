@@ -14,13 +14,13 @@ PORT=${PORT:-8085}
 FASTCGI_PORT=$((PORT + 1000))
 
 build() {
-	dotnet build 002_EPiServerLiveMonitorCommerce -nologo -v q -o "$OUT/bin"
+	dotnet build EPiServer.LiveMonitor.Commerce -nologo -v q -o "$OUT/bin"
 	[ -d "$OUT/npm/node_modules/signalr" ] || npm install --prefix "$OUT/npm" --no-save --no-audit --no-fund jquery@3.7.1 signalr@2.4.3 dojo@1.17.3 >/dev/null
 	mkdir -p "$SITE/bin" "$MODULE/ClientResources/lib"
 	cp -r example/. "$SITE/"
 	cp "$OUT"/bin/*.dll "$SITE/bin/"
 	for item in LiveMonitor.config module.config Views ClientResources lang; do
-		[ -e "001_EPiServerLiveMonitor/$item" ] && cp -r "001_EPiServerLiveMonitor/$item" "$MODULE/"
+		[ -e "EPiServer.LiveMonitor/$item" ] && cp -r "EPiServer.LiveMonitor/$item" "$MODULE/"
 	done
 	cp "$OUT/npm/node_modules/jquery/dist/jquery.min.js" "$OUT/npm/node_modules/signalr/jquery.signalR.min.js" "$MODULE/ClientResources/lib/"
 	rm -rf "$SITE/ClientResources/dojo" && mkdir -p "$SITE/ClientResources" && cp -r "$OUT/npm/node_modules/dojo" "$SITE/ClientResources/dojo"
